@@ -649,7 +649,9 @@ namespace Agilent.SA.Glacier
                 clientHash["priority"] = "0";
                 clientHash["includeVersions"] = "False";
                 // Use default binary formatter with our changes.
-                var channel = new TcpClientChannel(clientHash, new BinaryClientFormatterSinkProvider(clientHash, null));
+                var formatterHash = new Hashtable(); // Mono's formatter refuses the channel's name and priority
+                formatterHash["includeVersions"] = clientHash["includeVersions"];
+                var channel = new TcpClientChannel(clientHash, new BinaryClientFormatterSinkProvider(formatterHash, null));
                 ChannelServices.RegisterChannel(channel, false);
 
                 // Customize sever formatting (for callback)
