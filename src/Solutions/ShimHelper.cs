@@ -659,7 +659,11 @@ namespace Agilent.SA.Glacier
                 serverHash["includeVersions"] = false;
                 var serverFormatter = new BinaryServerFormatterSinkProvider(serverHash, null);
                 serverFormatter.TypeFilterLevel = TypeFilterLevel.Full; // Need to allow SetProperties() on remote 
-                var serverChannel = new TcpServerChannel("vsaIncomingTcpClient", 0, serverFormatter);
+                var serverChannelHash = new Hashtable();
+                serverChannelHash["name"] = "vsaIncomingTcpClient";
+                serverChannelHash["port"] = 0;
+                serverChannelHash["rejectRemoteRequests"] = true; // Callbacks come only from the VSA on this machine
+                var serverChannel = new TcpServerChannel(serverChannelHash, serverFormatter);
                 ChannelServices.RegisterChannel(serverChannel, false);
 
                 // Add assembly resolve callback to look around for Agilent.SA.Vsa.Interfaces.dll (e.g. if SA is loaded into another domain)

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 
 using Agilent.SA.Vsa;
@@ -227,6 +231,23 @@ namespace Agilent.SA.Glacier.Tests
 
             Assert.True(requested.WaitOne(10000));
             Assert.Equal(ConnectionStateType.Disconnected, Measurement(app).SelectedAnalyzer.ConnectionState);
+        }
+
+        [Fact]
+        public void TheCallbackChannelTakesOnlyThisMachine()
+        {
+            _shim.StartGlacier();
+            var channel = (TcpServerChannel)ChannelServices.GetChannel(@"vsaIncomingTcpClient");
+            int port = new Uri(channel.GetChannelUri()).Port;
+            IPAddress remote = NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(item => item.GetIPProperties().UnicastAddresses).Select(item => item.Address)
+                .First(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address));
+
+            using (var local = new TcpClient())
+            {
+                local.Connect(IPAddress.Loopback, port);
+            }
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(remote, port));
         }
 
         [Fact]
