@@ -275,7 +275,7 @@ namespace Agilent.SA.Glacier
                 if (_wrapper != null)
                 {
                     status.NegativeMask = Agilent.SA.Vsa.StatusBits.ExitEnabled;
-                    _wrapper.PropertyChanged += InstrBEvent;
+                    _wrapper.PropertyChanged += OnStatusPropertyChanged;
                     return true;
                 }
                 return false;
@@ -318,7 +318,7 @@ namespace Agilent.SA.Glacier
             }
         }
 
-        void InstrBEvent(object sender, ComponentModel.PropertyChangedEventArgs e)
+        void OnStatusPropertyChanged(object sender, ComponentModel.PropertyChangedEventArgs e)
         {
             if (_isExiting)
             {
@@ -373,7 +373,7 @@ namespace Agilent.SA.Glacier
         {
             if (_wrapper != null)
             {
-                _wrapper.PropertyChanged -= InstrBEvent;
+                _wrapper.PropertyChanged -= OnStatusPropertyChanged;
                 _wrapper = null;
             }
         }
