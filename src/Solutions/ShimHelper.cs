@@ -274,7 +274,7 @@ namespace Agilent.SA.Glacier
                 _wrapper = new NotifyPropertyChangedWrapper(status);
                 if (_wrapper != null)
                 {
-                    status.NegativeMask = Agilent.SA.Vsa.StatusBits.ExitEnabled;
+                    status.NegativeMask = StatusBits.ExitEnabled;
                     _wrapper.PropertyChanged += OnStatusPropertyChanged;
                     return true;
                 }
@@ -485,7 +485,7 @@ namespace Agilent.SA.Glacier
                     if (waitForStart <= 0)
                         waitForStart = -1;
                     const int milliInOne = 1000;
-                    var waitMilliSec = waitForStart < 0 ? -1 : waitForStart * 1000;
+                    var waitMilliSec = waitForStart < 0 ? -1 : waitForStart * milliInOne;
                     try
                     {
                         if (!_startEvent.WaitOne(waitMilliSec))
@@ -521,8 +521,7 @@ namespace Agilent.SA.Glacier
             }
 
             string remoteUrl = string.Format(CultureInfo.InvariantCulture, @"tcp://{0}:{1}/Application", host, port);
-            Application app = (Application)Activator.GetObject(typeof(Application), remoteUrl, WellKnownObjectMode.Singleton);
-            return app;
+            return (Application)Activator.GetObject(typeof(Application), remoteUrl, WellKnownObjectMode.Singleton);
         }
 
         private static string ChosenInstallPath(string version)
